@@ -1,0 +1,10 @@
+internal static class ApplicationConfiguration
+{
+     public static void Initialize()
+     {
+         Application.EnableVisualStyles();
+         // Must run before any control is created, or the setting throws.
+         Application.SetCompatibleTextRenderingDefault(false);
+         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+     }
+}
