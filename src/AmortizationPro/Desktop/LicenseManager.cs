@@ -173,7 +173,7 @@ internal sealed class LicenseManager
         // The modulo maps each random byte onto 32 symbols; since 256 is a multiple of 32 every
         // symbol is equally likely.
         for (var i = 0; i < bytes.Length; i++) raw[i] = alphabet[bytes[i] % alphabet.Length];
-        var text = new string(raw);
+        var text = new string(raw.ToArray());
         return "POI-" + text.Substring(0, 4) + "-" + text.Substring(4, 4) + "-" + text.Substring(8, 4);
     }
 
