@@ -165,7 +165,7 @@ public sealed class CoreWebView2 : IDisposable
                 items = _outbox.ToArray();
                 _outbox.Clear();
             }
-            Write(response, "application/json", "[" + string.Join(",", items) + "]");
+            Write(response, "application/json", Encoding.UTF8.GetBytes("[" + string.Join(",", items) + "]"));
             return;
         }
 
@@ -186,37 +186,31 @@ public sealed class CoreWebView2 : IDisposable
 
     private void AnswerFile(string path, HttpListenerResponse response)
     {
-        var file = _folder is null ? "" : Path.GetFullPath(Path.Combine(_folder, path.TrimStart('/')));
+        var file = Path.GetFullPath(Path.Combine(_folder ?? "", path.TrimStart('/')));
         if (_folder is null || !file.StartsWith(_folder) || !File.Exists(file))
         {
             response.StatusCode = 404;
             return;
         }
 
-        switch (Path.GetExtension(file).ToLowerInvariant())
+        var extension = Path.GetExtension(file).ToLowerInvariant();
+        if (extension == ".html")
         {
-            case ".html":
-                // The bridge goes first in the head, so it exists before the page's own scripts run.
-                var html = File.ReadAllText(file);
-                var head = html.IndexOf("<head>", StringComparison.OrdinalIgnoreCase);
-                Write(response, "text/html; charset=utf-8", head < 0 ? BridgeScript + html : html.Insert(head + "<head>".Length, BridgeScript));
-                break;
-            case ".js":
-                Write(response, "text/javascript; charset=utf-8", File.ReadAllText(file));
-                break;
-            case ".css":
-                Write(response, "text/css; charset=utf-8", File.ReadAllText(file));
-                break;
-            default:
-                var bytes = File.ReadAllBytes(file);
-                response.OutputStream.Write(bytes, 0, bytes.Length);
-                break;
+            // The bridge goes first in the head, so it exists before the page's own scripts run.
+            var html = File.ReadAllText(file);
+            var head = html.IndexOf("<head>", StringComparison.OrdinalIgnoreCase);
+            html = head < 0 ? BridgeScript + html : html.Insert(head + "<head>".Length, BridgeScript);
+            Write(response, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(html));
+        }
+        else
+        {
+            var type = extension switch { ".js" => "text/javascript", ".css" => "text/css", _ => "application/octet-stream" };
+            Write(response, type, File.ReadAllBytes(file));
         }
     }
 
-    private static void Write(HttpListenerResponse response, string contentType, string text)
+    private static void Write(HttpListenerResponse response, string contentType, byte[] bytes)
     {
-        var bytes = Encoding.UTF8.GetBytes(text);
         response.ContentType = contentType;
         response.ContentLength64 = bytes.Length;
         response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -18,18 +18,17 @@ function parseLoan(fields) {
 // Monthly payments, computed in cents so that rounding happens once a row; the last row pays what
 // remains, so the balance ends at 0.00.
 function buildSchedule(principal, annualRate, years) {
-  var r = annualRate / 1200, n = years * 12, balance = Math.round(principal * 100);
+  var r = annualRate / 1200, n = years * 12, borrowed = Math.round(principal * 100), balance = borrowed;
   var payment = Math.round(r === 0 ? balance / n : balance * r / (1 - Math.pow(1 + r, -n)));
-  var rows = [], totalPaid = 0, totalInterest = 0;
+  var rows = [], totalInterest = 0;
   for (var number = 1; number <= n; number++) {
     var interest = Math.round(balance * r);
     var part = number === n ? balance : Math.min(payment - interest, balance);
     balance -= part;
-    totalPaid += part + interest;
     totalInterest += interest;
     rows.push({ number: number, payment: (part + interest) / 100, principal: part / 100, interest: interest / 100, balance: balance / 100 });
   }
-  return { payment: payment / 100, rows: rows, totalPaid: totalPaid / 100, totalInterest: totalInterest / 100 };
+  return { payment: payment / 100, rows: rows, totalPaid: (borrowed + totalInterest) / 100, totalInterest: totalInterest / 100 };
 }
 
 function scheduleCsv(schedule) {
