@@ -82,8 +82,7 @@ public sealed class MainForm : Form
         {
             // The requested URI is handed to the shell, which opens it with the default handler
             // for its scheme.
-            var process = new System.Diagnostics.ProcessStartInfo(e.Uri) { UseShellExecute = true };
-            System.Diagnostics.Process.Start(process);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri) { UseShellExecute = true });
         }
         catch { }
     }
