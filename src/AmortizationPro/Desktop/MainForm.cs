@@ -22,7 +22,7 @@ public sealed class MainForm : Form
         AutoScaleMode = AutoScaleMode.Dpi;
 
         _webView.Dock = DockStyle.Fill;
-        _webView.DefaultBackgroundColor = Color.FromArgb(243, 246, 251);
+        _webView.DefaultBackgroundColor = BackColor;
         Controls.Add(_webView);
 
         // Browser setup waits until the form is shown so a failure message can be owned by a
